@@ -18,9 +18,9 @@ public class ProjectInfo
 	/// <summary>Открыть/создать: uid и имя — в .aicode/project.json самого проекта (копипаста папки сохраняет uid, решение №35).</summary>
 	public static ProjectInfo Open(string folder)
 	{
-		// Trailing separators are trimmed so the folder name and the equality checks in Forbidden
-		// see one form of the path.
-		var root = Path.GetFullPath(folder).TrimEnd('\\', '/');
+		// Trailing separators past the root are trimmed so the folder name and the equality checks
+		// in Forbidden see one form of the path; a disk root keeps its own ("C:\", "/").
+		var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder));
 		if (!Directory.Exists(root)) throw new InvalidOperationException("Папка не найдена: " + root);
 		var bad = Forbidden(root);
 		if (bad != null) throw new InvalidOperationException(bad);
