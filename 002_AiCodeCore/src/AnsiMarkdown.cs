@@ -102,7 +102,8 @@ namespace AiCode.Core
         public static List<Tok> Tokens(string lang, string code)
         {
             var toks = new List<Tok>();
-            lang = (lang ?? "").Trim().ToLowerInvariant();
+            // A fence's short name ("py", "cs", "sh") becomes the name that Text.LangOf gives.
+            lang = Text.LangOf("." + (lang ?? "").Trim());
             if (lang is "diff" or "patch")
             {
                 for (var i = 0; i < code.Length;)

@@ -43,7 +43,7 @@ public class MdTests
 		Assert.Contains(new Tok("\"a\\\"b\"", TokKind.String), toks);
 		Assert.Contains(new Tok("len", TokKind.Func), toks);
 
-		Assert.Contains(new Tok("// c", TokKind.Comment), Md.Tokens("csharp", "var a = 1; // c"));
+		Assert.Contains(new Tok("// c", TokKind.Comment), Md.Tokens("cs", "var a = 1; // c"));
 		Assert.Contains(new Tok("SELECT", TokKind.Keyword), Md.Tokens("sql", "SELECT 1 -- x"));
 		Assert.Contains(new Tok("-- x", TokKind.Comment), Md.Tokens("sql", "SELECT 1 -- x"));
 		var unknown = Md.Tokens("", "x = 'y' # z");
