@@ -83,12 +83,13 @@ namespace AiCode.Core
 
         static readonly string CLike = " csharp javascript typescript java kotlin go rust c cpp php css ";
         static readonly string HashComment = " python bash yaml ini powershell ";
+        const string JsWords = "var let const function return if else for while do switch case default break continue new this class extends import export from as async await try catch finally throw typeof instanceof in of null undefined true false yield delete void";
         static readonly Dictionary<string, HashSet<string>> Keywords = new()
         {
             ["python"] = Set("def class if elif else for while return import from as in not and or is None True False with try except finally raise lambda yield pass break continue async await global del assert"),
             ["csharp"] = Set("using namespace class struct record interface enum public private protected internal static readonly const var new return if else for foreach in while do switch case default break continue try catch finally throw async await void int long bool string double decimal char byte object null true false this base override virtual abstract sealed get set init out ref is as typeof nameof when partial"),
-            ["javascript"] = Set("var let const function return if else for while do switch case default break continue new this class extends import export from as async await try catch finally throw typeof instanceof in of null undefined true false yield delete void"),
-            ["typescript"] = Set("var let const function return if else for while do switch case default break continue new this class extends import export from as async await try catch finally throw typeof instanceof in of null undefined true false yield delete void interface type enum implements public private readonly"),
+            ["javascript"] = Set(JsWords),
+            ["typescript"] = Set(JsWords + " interface type enum implements public private readonly"),
             ["bash"] = Set("if then else elif fi for while do done case esac in function return local export exit set unset readonly source echo cd"),
             ["sql"] = new(Set("select from where and or not insert into values update set delete create table drop alter join left right inner outer on group by order having as distinct null is in like between case when then else end limit union all exists primary key default index view begin commit"), StringComparer.OrdinalIgnoreCase),
         };
