@@ -119,9 +119,11 @@ namespace AiCode.Core
                 }
                 return toks;
             }
-            var known = lang.Length > 0 && (CLike.Contains(" " + lang + " ") || HashComment.Contains(" " + lang + " ") || lang == "sql");
-            var slashes = !known || CLike.Contains(" " + lang + " ");
-            var hash = !known || HashComment.Contains(" " + lang + " ");
+            var cLike = lang.Length > 0 && CLike.Contains(" " + lang + " ");
+            var hashLang = lang.Length > 0 && HashComment.Contains(" " + lang + " ");
+            var known = cLike || hashLang || lang == "sql";
+            var slashes = !known || cLike;
+            var hash = !known || hashLang;
             var keywords = Keywords.GetValueOrDefault(lang);
             void Add(string s, TokKind kind)
             {

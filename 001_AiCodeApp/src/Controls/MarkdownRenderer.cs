@@ -126,10 +126,11 @@ public static class MarkdownRenderer
     static Table Table(List<string> rows)
     {
         var head = Cells(rows[0]);
-        var hasAlign = rows.Count > 1 && Cells(rows[1]).All(c => c.Length > 0 && c.Trim(':', '-', ' ').Length == 0);
+        var spec = rows.Count > 1 ? Cells(rows[1]) : [];
+        var hasAlign = spec.Length > 0 && spec.All(c => c.Length > 0 && c.Trim(':', '-', ' ').Length == 0);
         var align = head.Select((_, k) =>
         {
-            var c = hasAlign && k < Cells(rows[1]).Length ? Cells(rows[1])[k] : "";
+            var c = hasAlign && k < spec.Length ? spec[k] : "";
             return c.EndsWith(':') ? (c.StartsWith(':') ? TextAlignment.Center : TextAlignment.Right) : TextAlignment.Left;
         }).ToArray();
         var table = new Table { CellSpacing = 0, BorderThickness = new Thickness(1, 1, 0, 0), Margin = new Thickness(0, 0, 0, 10) };
