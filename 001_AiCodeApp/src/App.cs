@@ -79,6 +79,8 @@ public partial class App : Application
             // Под --snapshot модальный диалог повис бы навечно,
             // поэтому ошибка уходит в консоль, а приложение завершается.
             Console.Error.WriteLine(e.Exception);
+            // Handled, so the queued Shutdown runs and the process ends with 3 instead of crashing.
+            e.Handled = true;
             Shutdown(3);
             return;
         }

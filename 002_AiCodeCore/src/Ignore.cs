@@ -29,9 +29,11 @@ public class Ignore
 		// in IsIgnored.
 		var neg = s.StartsWith('!'); if (neg) s = s[1..];
 		var dirOnly = s.EndsWith('/');
+		// A leading or inner slash anchors the rule at the project root, as in .gitignore.
+		var rooted = s.StartsWith('/');
 		s = s.Trim('/');
 		if (s.Length == 0) return;
-		var anchored = s.Contains('/');
+		var anchored = rooted || s.Contains('/');
 		var rx = Glob.ToRegex(anchored ? s : "**/" + s);
 		rules.Add((rx, dirOnly, neg));
 	}

@@ -88,7 +88,7 @@ public class ToolChannel : IDisposable
 
             try
             {
-                ws = new ClientWebSocket();
+                var sock = ws = new ClientWebSocket();
                 ws.Options.SetRequestHeader("Authorization", "Bearer " + tok);
                 ws.Options.SetRequestHeader("X-App-Version", Paths.Version);
                 ws.Options.KeepAliveInterval = TimeSpan.FromSeconds(20);
@@ -108,7 +108,7 @@ public class ToolChannel : IDisposable
                 // when this socket leaves the Open state.
                 _ = Task.Run(async () =>
                 {
-                    while (ws.State == WebSocketState.Open && !life.IsCancellationRequested)
+                    while (sock.State == WebSocketState.Open && !life.IsCancellationRequested)
                     {
                         await Delay(25);
                         try { await Send(new { type = "ping" }); } catch { break; }
@@ -125,8 +125,8 @@ public class ToolChannel : IDisposable
 
             SetState(false);
             // Calls started on the lost connection are cancelled, because their results would have
-            // no socket to return on.
-            foreach (var r in running.Values) r.Cancel();
+            // no socket to return on; a call that ended meanwhile has disposed its source already.
+            foreach (var r in running.Values) try { r.Cancel(); } catch (ObjectDisposedException) { }
             try { ws?.Dispose(); } catch { }
             await Delay(delays[Math.Min(attempt++, delays.Length - 1)]);
         }
@@ -190,7 +190,7 @@ public class ToolChannel : IDisposable
                     try { res = await handler(call, cts.Token); }
                     catch (OperationCanceledException) { res = ToolResult.Fail("выполнение прервано", "прервано"); }
                     catch (Exception ex) { Log.Error($"инструмент {call.Name}", ex); res = ToolResult.Fail("сбой инструмента: " + ex.Message); }
-                    finally { running.TryRemove(call.CallId, out _); }
+                    finally { running.TryRemove(call.CallId, out _); cts.Dispose(); }
                     // The result is sent even after cancellation, so the server always gets an
                     // answer for each call it made.
                     try
