@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace AiCode.Core;
 
 /// <summary>
-/// Общие метаданные открытой папки: строка RAG в MCP и карточка в Центре данных читают их одинаково (решение №35).
+/// Общие метаданные открытой папки: строка RAG в MCP и карточка в Центре данных читают их одинаково.
 /// </summary>
 public class ProjectInfo
 {
@@ -15,7 +15,7 @@ public class ProjectInfo
 	public static readonly string[] DefaultIgnore =
 	{ "node_modules/", "venv/", ".venv/", "build/", "dist/", "__pycache__/", ".git/", "*.pyc", "bin/", "obj/", ".vs/", ".idea/", ".gradle/", "*.sync-conflict-*" };
 
-	/// <summary>Открыть/создать: uid и имя — в .aicode/project.json самого проекта (копипаста папки сохраняет uid, решение №35).</summary>
+	/// <summary>Открыть/создать: uid и имя — в .aicode/project.json самого проекта (копипаста папки сохраняет uid).</summary>
 	public static ProjectInfo Open(string folder)
 	{
 		// Trailing separators past the root are trimmed so the folder name and the equality checks
@@ -84,7 +84,7 @@ public class ProjectInfo
 		return null;
 	}
 
-	/// <summary>Папка по умолчанию для новых проектов (решение №5): в «Документах», своя подпапка для каждого проекта.</summary>
+	/// <summary>Папка по умолчанию для новых проектов: в «Документах», своя подпапка для каждого проекта.</summary>
 	public static string DefaultParent => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "ИИ-код");
 
 	/// <summary>Список верхнего уровня: до 150 записей, папки — с \ в конце.</summary>
@@ -120,7 +120,7 @@ public class ProjectInfo
 		return sb.ToString().TrimEnd();
 	}
 
-	/// <summary>AICODE.md — описание проекта для ИИ: правила, конвенции, структура, которую ИИ не выведет из кода. Отдаём первые 20000 символов (решение №34).</summary>
+	/// <summary>AICODE.md — описание проекта для ИИ: правила, конвенции, структура, которую ИИ не выведет из кода. Отдаём первые 20000 символов.</summary>
 	public string? AicodeMd()
 	{
 		var f = Path.Combine(Root, "AICODE.md");

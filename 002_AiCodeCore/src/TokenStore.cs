@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace AiCode.Core;
 
 /// <summary>
-/// Токены в %AppData%\aicode\device.json (решение №23). Значение зашифровано DPAPI — прочитать может только своя учётка.
+/// Токены в %AppData%\aicode\device.json. Значение зашифровано DPAPI — прочитать может только своя учётка.
 /// </summary>
 public static class TokenStore
 {
