@@ -35,8 +35,8 @@ public static class Text
 			{
 				// The throwing decoder makes any invalid UTF-8 sequence raise an error, which
 				// sends the bytes to the 1251 fallback; an empty file decodes as UTF-8.
-				var t0 = new System.Text.UTF8Encoding(false, true).GetString(b);
-				return new Decoded(t0, new System.Text.UTF8Encoding(false), false, Eol(t0));
+				var utf8Text = new System.Text.UTF8Encoding(false, true).GetString(b);
+				return new Decoded(utf8Text, new System.Text.UTF8Encoding(false), false, Eol(utf8Text));
 			}
 			catch (System.Text.DecoderFallbackException) { enc = System.Text.Encoding.GetEncoding(1251); }
 		}

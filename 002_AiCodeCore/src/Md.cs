@@ -10,10 +10,7 @@ namespace AiCode.Core
     /// Plain is the default value for any unset token kind.
     /// </summary>
     public enum TokKind { Plain, Keyword, String, Comment, Number, Type, Func, Punct, Added, Removed, Meta }
-}
 
-namespace AiCode.Core
-{
     /// <summary>A piece of a markdown line in one style; Url is set for Link only.</summary>
     public record MdSpan(string Text, MdStyle Style, string? Url = null);
 
