@@ -1,7 +1,7 @@
 /*
  * Stand-in for Windows DPAPI on machines without Windows: crypt32.dll's CryptProtectData and
  * CryptUnprotectData, and kernel32.dll's LocalFree, with the signatures that
- * 002_AiCodeCore/src/Dpapi.cs declares. Not Windows' code and not its format.
+ * AiCode.Core/Dpapi.cs declares. Not Windows' code and not its format.
  *
  * Protected data: "DPST", the protecting user's uid (4 bytes), then the input bytes scrambled by a
  * keystream seeded with that uid. Unprotect gives the bytes back only to the same user; for data
