@@ -125,8 +125,8 @@ public class ToolChannel : IDisposable
 
             SetState(false);
             // Calls started on the lost connection are cancelled, because their results would have
-            // no socket to return on; a call that ended meanwhile has disposed its source already.
-            foreach (var r in running.Values) try { r.Cancel(); } catch (ObjectDisposedException) { }
+            // no socket to return on.
+            foreach (var r in running.Values) Cancel(r);
             try { ws?.Dispose(); } catch { }
             await Delay(delays[Math.Min(attempt++, delays.Length - 1)]);
         }
@@ -138,6 +138,15 @@ public class ToolChannel : IDisposable
     /// </summary>
     private Task Delay(int sec) => Task.Delay(TimeSpan.FromSeconds(sec), life.Token)
         .ContinueWith(_ => { });
+
+    /// <summary>
+    /// A call that ended just after its source was looked up has disposed that source already, and
+    /// Cancel on it throws; such a call needs no cancelling.
+    /// </summary>
+    private static void Cancel(CancellationTokenSource cts)
+    {
+        try { cts.Cancel(); } catch (ObjectDisposedException) { }
+    }
 
     private void SetState(bool on)
     {
@@ -213,7 +222,7 @@ public class ToolChannel : IDisposable
             else if (type == "tool_cancel"
                 && doc.RootElement.TryGetProperty("call_id", out var cid)
                 && running.TryGetValue(cid.GetString() ?? "", out var cts))
-                cts.Cancel();
+                Cancel(cts);
         }
         catch (Exception ex) { Log.Error("сообщение канала", ex); }
     }
